@@ -9,7 +9,7 @@ internal static class Python
     private static int Main(string[] args)
     {
         ProcessStartInfo psi = new ProcessStartInfo("python3");
-        psi.Arguments = string.Join(" ", args.Select(a => "\"" + a.Replace("\"", "\\\"") + "\""));
+        psi.Arguments = string.Join(" ", args.Select(a => "\"" + a.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""));
         psi.UseShellExecute = false;
         using (Process p = Process.Start(psi))
         {
