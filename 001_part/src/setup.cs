@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 internal static class Setup
@@ -260,6 +261,8 @@ internal static class Setup
         if (value.Length == 0) return "\"\"";
         // Arguments without spaces, tabs or quotes pass through unchanged.
         if (value.IndexOfAny(new char[] { ' ', '\t' }) < 0 && value.IndexOf('"') < 0) return value;
-        return "\"" + value.Replace("\"", "\\\"") + "\"";
+        // Backslashes before a quote or the closing quote are doubled, so they stay literal.
+        value = Regex.Replace(value, "(\\\\*)\"", "$1$1\\\"");
+        return "\"" + Regex.Replace(value, "(\\\\+)$", "$1$1") + "\"";
     }
 }
