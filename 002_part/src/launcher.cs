@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 
 internal static class Launcher
 {
@@ -153,8 +154,10 @@ internal static class Launcher
             return value;
         }
 
-        // Wrap in quotes and escape embedded quotes.
-        return "\"" + value.Replace("\"", "\\\"") + "\"";
+        // Wrap in quotes and escape embedded quotes. Backslashes before a quote or the closing
+        // quote are doubled, so they stay literal.
+        value = Regex.Replace(value, "(\\\\*)\"", "$1$1\\\"");
+        return "\"" + Regex.Replace(value, "(\\\\+)$", "$1$1") + "\"";
     }
 
     private static string FindOnPath(string name)
