@@ -4,11 +4,11 @@
 set -e
 cd "$(dirname "$0")"
 rm -rf bin/payload
-dotnet build 002_part -c Release -o bin/payload
+dotnet build launcher -c Release -o bin/payload
 dotnet build stubs -c Release -o bin/python
 mkdir -p bin/payload/python
 cp bin/python/python.exe bin/payload/python/python.exe
 cp bin/python/python.exe bin/payload/python/pythonw.exe
 cp stubs/main.py bin/payload/
 cc -shared -fPIC -o bin/libuser32.so stubs/win32.c
-dotnet build 001_part -c Release -o bin
+dotnet build setup -c Release -o bin
